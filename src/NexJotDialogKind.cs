@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace NexJot
+{
+    public enum NexJotDialogKind
+    {
+        Info,
+        Warning,
+        Error,
+        Question
+    }
+}
