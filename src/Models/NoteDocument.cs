@@ -48,8 +48,8 @@ public class NoteDocument
     }
 
     private static readonly Regex RxReminderRaw = new(
-        @"(?<!')\[@(\d{1,2}:\d{2}(?:\s*[aApP][mM])?)(?:\s+(\d{1,2}/\d{1,2}))?\](?!\s*✓)",
-        RegexOptions.Compiled);
+        @"(?<!')\[@(\d{1,2}:\d{2}(?:\s*[aApP][mM])?)(?:\s+(\d{1,2}/\d{1,2}|daily|weekly\s+\w+|monthly\s+\d{1,2}))?\](?!\s*✓)",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static IEnumerable<ReminderInline> ExtractRemindersFromRaw(string raw)
     {

@@ -48,7 +48,7 @@ namespace NexJot.Services
                 if (string.Equals(open.Id, noteId, StringComparison.Ordinal)) { noteFile = open; break; }
             if (noteFile is null && _storage.IsConfigured)
             {
-                foreach (var path in Directory.EnumerateFiles(_storage.Folder, "*.note"))
+                foreach (var path in Directory.EnumerateFiles(_storage.Folder, "*.note", SearchOption.AllDirectories))
                 {
                     // Cheap pre-check: read first line — only full-load when it's our id
                     try

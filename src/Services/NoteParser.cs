@@ -9,7 +9,7 @@ namespace NexJot.Services
     {
         // [+ ... ] special-form: name-based [+note-sub#section-subsect] OR id-based [+#note:sec:sub:child].
         private static readonly Regex RxInternal = new(@"(?<!')\[\+((?:#[A-Za-z0-9]+(?::[A-Za-z0-9]*)*)|(?:[^-#\]\r\n]+))(?:-([^#\]\r\n]+))?(?:#([^-\]\r\n]+)(?:-([^\]\r\n]+))?)?\]", RegexOptions.Compiled);
-        private static readonly Regex RxReminder = new(@"(?<!')\[@(\d{1,2}:\d{2}(?:\s*[aApP][mM])?)(?:\s+(\d{1,2}/\d{1,2}|daily|weekly\s+\w+|monthly\s+\d{1,2}))?\](?!\s*✓)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        internal static readonly Regex RxReminder = new(@"(?<!')\[@(\d{1,2}:\d{2}(?:\s*[aApP][mM])?)(?:\s+(\d{1,2}/\d{1,2}|daily|weekly\s+\w+|monthly\s+\d{1,2}))?\](?!\s*✓)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex RxBoldUnderline = new(@"\*\*__(.+?)__\*\*", RegexOptions.Compiled);
         private static readonly Regex RxUnderlineBold = new(@"__\*\*(.+?)\*\*__", RegexOptions.Compiled);
         private static readonly Regex RxBold = new(@"\*\*(.+?)\*\*", RegexOptions.Compiled);
