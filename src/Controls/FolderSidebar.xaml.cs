@@ -65,6 +65,7 @@ namespace NexJot.Controls
         }
 
         public string SelectedFolder => _selectedFolder;
+        public IEnumerable<string> ExpandedFolders => _expandedFolders;
 
         /// <summary>
         /// Update the highlighted folder without firing any navigation events or

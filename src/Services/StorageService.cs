@@ -284,6 +284,7 @@ public class StorageService
         }
 
         File.Move(note.FilePath, archivedPath);
+        File.SetLastWriteTime(archivedPath, DateTime.Now);
     }
 
     /// <summary>

@@ -45,11 +45,13 @@ public class StorageServiceTests
         var storage = dir.Storage;
         storage.CreateFolder("Work");
         var note = storage.CreateNew("Plan", "Work");
+        File.SetLastWriteTime(note.FilePath, DateTime.Now.AddDays(-60));
 
         storage.Archive(note);
         Assert.False(File.Exists(note.FilePath));
         var archived = storage.GetArchivedNotes().Single();
         Assert.Equal(("Plan", "Work"), (archived.TabName, archived.OriginalFolder));
+        Assert.True(archived.ArchivedAt > DateTime.Now.AddMinutes(-1), "the archive date is the day it was archived");
         Assert.Empty(storage.LoadAll());
 
         storage.CreateNew("Plan", "Work");
