@@ -369,11 +369,8 @@ namespace NexJot.Controls
             return dlg.ShowDialog() == true ? dlg.Value : null;
         }
 
-        private void Changed()
-        {
-            Refresh();
-            ContentChanged?.Invoke();
-        }
+        // The host saves the note and loads the new document, which redraws the tree.
+        private void Changed() => ContentChanged?.Invoke();
 
         public void AddRootSection()
         {
