@@ -8,6 +8,7 @@ public class NoteDocument
     public string       FilePath  { get; set; } = "";
     public List<BlockNode>   Preamble  { get; set; } = new();
     public List<SectionNode> Sections  { get; set; } = new();
+    public bool         UKDateFormat { get; set; }
 
     /// <summary>Returns all reminders in the document, paired with their section (null = preamble).</summary>
     public IEnumerable<(ReminderInline reminder, SectionNode? section)> AllReminders()
@@ -21,7 +22,7 @@ public class NoteDocument
                 yield return tuple;
     }
 
-    private static IEnumerable<(ReminderInline, SectionNode?)> RemindersInSection(SectionNode s)
+    private IEnumerable<(ReminderInline, SectionNode?)> RemindersInSection(SectionNode s)
     {
         if (s.Items.Count > 0)
         {
@@ -51,11 +52,11 @@ public class NoteDocument
         @"(?<!')\[@(\d{1,2}:\d{2}(?:\s*[aApP][mM])?)(?:\s+(\d{1,2}/\d{1,2}|daily|weekly\s+\w+|monthly\s+\d{1,2}))?\](?!\s*✓)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    private static IEnumerable<ReminderInline> ExtractRemindersFromRaw(string raw)
+    private IEnumerable<ReminderInline> ExtractRemindersFromRaw(string raw)
     {
         if (string.IsNullOrEmpty(raw)) yield break;
         foreach (System.Text.RegularExpressions.Match m in RxReminderRaw.Matches(raw))
-            yield return Services.DocumentParser.ParseReminderForExternal(m, false);
+            yield return Services.DocumentParser.ParseReminderForExternal(m, UKDateFormat);
     }
 
     private static IEnumerable<ReminderInline> ExtractReminders(BlockNode b)

@@ -23,6 +23,7 @@ public static class DocumentParser
         {
             FilePath = filePath,
             TabName  = Path.GetFileNameWithoutExtension(filePath ?? ""),
+            UKDateFormat = ukDateFormat,
         };
 
         var lines    = (content ?? "").Replace("\r\n", "\n").Split('\n');

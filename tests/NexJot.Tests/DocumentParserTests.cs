@@ -124,5 +124,9 @@ public class DocumentParserTests
         Assert.Equal(new[] { "[@8:00 daily]", "[@3:45 pm]", "[@9:00 weekly fri]" }, all.Select(r => r.reminder.Raw));
         Assert.Equal(new string?[] { null, "Jobs", "Weekly" }, all.Select(r => r.section?.Name));
         Assert.Equal(DayOfWeek.Friday, all[2].reminder.WeeklyDay);
+
+        var ukDoc = DocumentParser.Parse("## Dentist {#d1}\nCall\n[@9:00 5/4]\n---\n", "x.note", true);
+        var dentist = Assert.Single(ukDoc.AllReminders()).reminder;
+        Assert.Equal((4, 5), (dentist.Date!.Value.Month, dentist.Date.Value.Day));
     }
 }
