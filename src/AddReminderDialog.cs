@@ -84,7 +84,7 @@ namespace NexJot
             _timeInput = DialogControls.MakeTextBox("e.g. 3:45 pm or 15:30");
             _timeInput.Margin = new Thickness(0, 4, 0, 0);
             // Pre-fill with the time 15 min from now
-            _timeInput.Text = DateTime.Now.AddMinutes(15).ToString("h:mm tt").ToLowerInvariant();
+            _timeInput.Text = DateTime.Now.AddMinutes(15).ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture).ToLowerInvariant();
             timeWrap.Children.Add(_timeInput);
             Grid.SetColumn(timeWrap, 0);
             timeDateGrid.Children.Add(timeWrap);
