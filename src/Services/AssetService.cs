@@ -91,22 +91,16 @@ public class AssetService
     {
         var refs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (!_storage.IsConfigured) return refs;
-        try
+        foreach (var file in Directory.EnumerateFiles(_storage.Folder, "*.note", SearchOption.AllDirectories))
         {
-            foreach (var file in Directory.EnumerateFiles(_storage.Folder, "*.note", SearchOption.AllDirectories))
+            var content = File.ReadAllText(file);
+            foreach (Match m in MarkdownImageRx.Matches(content))
             {
-                if (file.Contains(Path.DirectorySeparatorChar + "_archive" + Path.DirectorySeparatorChar)) continue;
-                string content;
-                try { content = File.ReadAllText(file); } catch { continue; }
-                foreach (Match m in MarkdownImageRx.Matches(content))
-                {
-                    var src = m.Groups[2].Value;
-                    if (src.StartsWith("_assets/", StringComparison.OrdinalIgnoreCase))
-                        refs.Add(src);
-                }
+                var src = m.Groups[2].Value;
+                if (src.StartsWith("_assets/", StringComparison.OrdinalIgnoreCase))
+                    refs.Add(src);
             }
         }
-        catch { }
         return refs;
     }
 
