@@ -25,7 +25,7 @@ namespace NexJot
             {
                 ("Parent (#)",          "Parent",   () => _settings.ColorHeader,         v => _settings.ColorHeader         = v, "ColorHeader"),
                 ("Child (##)",          "Child",    () => _settings.ColorSection,          v => _settings.ColorSection         = v, "ColorSection"),
-                ("Grandchild (###)",    "GChild",   () => _settings.ColorNetworkLink,        v => _settings.ColorNetworkLink       = v, "ColorNetworkLink"),
+                ("Grandchild (###)",    "GChild",   () => _settings.ColorGrandchild,         v => _settings.ColorGrandchild        = v, "ColorGrandchild"),
                 ("External Link",       "ExtLink",  () => _settings.ColorExternalLink,   v => _settings.ColorExternalLink = v, "ColorExternalLink"),
                 ("Internal Link",       "IntLink",  () => _settings.ColorInternalLink,   v => _settings.ColorInternalLink = v, "ColorInternalLink"),
                 ("Network Link",        "NetLink",  () => _settings.ColorNetworkLink,    v => _settings.ColorNetworkLink  = v, "ColorNetworkLink"),
@@ -152,6 +152,7 @@ namespace NexJot
                 {
                     var c = (Color)ColorConverter.ConvertFromString(hex.Text);
                     swatch.Background = new SolidColorBrush(c);
+                    parsed = c;
                     // Mark this specific colour property as user-customised
                     _settings.MarkCustomized(propName);
                 }
@@ -282,8 +283,10 @@ namespace NexJot
             _settings.AutoSaveSeconds   = def.AutoSaveSeconds;
             _settings.ArchiveNeverDelete = def.ArchiveNeverDelete;
             _settings.ArchivePurgeDays  = def.ArchivePurgeDays;
+            _settings.UKDateFormat      = def.UKDateFormat;
             _settings.ColorHeader       = def.ColorHeader;
             _settings.ColorSection      = def.ColorSection;
+            _settings.ColorGrandchild   = def.ColorGrandchild;
             _settings.ColorExternalLink = def.ColorExternalLink;
             _settings.ColorNetworkLink  = def.ColorNetworkLink;
             _settings.ColorInternalLink = def.ColorInternalLink;

@@ -29,7 +29,7 @@ public class ThemePalette
             Accent = "#0E7490", FgDefault = "#DCDCDC", FgMuted = "#858585", Border = "#2A2A3E",
             ContentColors = new()
             {
-                ["ColorHeader"] = "#0E7490", ["ColorSection"] = "#9CDCFE", ["ColorExternalLink"] = "#569CD6",
+                ["ColorHeader"] = "#0E7490", ["ColorSection"] = "#9CDCFE", ["ColorGrandchild"] = "#4EC9B0", ["ColorExternalLink"] = "#569CD6",
                 ["ColorNetworkLink"] = "#4EC9B0", ["ColorInternalLink"] = "#DCDCAA", ["ColorCode"] = "#CE9178",
                 ["ColorCodeBg"] = "#1A1A2E",
             },
@@ -40,7 +40,7 @@ public class ThemePalette
             Accent = "#0E7490", FgDefault = "#1E1E1E", FgMuted = "#6A6A6A", Border = "#C8C8D0",
             ContentColors = new()
             {
-                ["ColorHeader"] = "#0E7490", ["ColorSection"] = "#1F5F99", ["ColorExternalLink"] = "#0451A5",
+                ["ColorHeader"] = "#0E7490", ["ColorSection"] = "#1F5F99", ["ColorGrandchild"] = "#167A66", ["ColorExternalLink"] = "#0451A5",
                 ["ColorNetworkLink"] = "#167A66", ["ColorInternalLink"] = "#795E26", ["ColorCode"] = "#A31515",
                 ["ColorCodeBg"] = "#F0F0F4",
             },

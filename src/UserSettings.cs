@@ -31,6 +31,7 @@ namespace NexJot
 
         public string ColorHeader       { get; set; } = "#0E7490";
         public string ColorSection      { get; set; } = "#9CDCFE";
+        public string ColorGrandchild   { get; set; } = "#4EC9B0";
         public string ColorExternalLink { get; set; } = "#569CD6";
         public string ColorNetworkLink  { get; set; } = "#4EC9B0";
         public string ColorInternalLink { get; set; } = "#DCDCAA";

@@ -305,7 +305,7 @@ namespace NexJot.Controls
             {
                 1 => SyntaxHighlighter.BrushHeader,
                 2 => SyntaxHighlighter.BrushSection,
-                _ => SyntaxHighlighter.BrushNetwork,
+                _ => SyntaxHighlighter.BrushGrandchild,
             };
 
             double indent = (s.Level - 1) * 14.0;
@@ -780,7 +780,7 @@ namespace NexJot.Controls
                 foreach (var line in lines)
                 {
                     var l = line.TrimEnd();
-                    if (l == "---") continue;              // strip divider lines
+                    if (l == "---" && !inDesign) continue; // strip divider lines
 
                     if (!inDesign && l.StartsWith("[<"))   // block open → ```lang
                     {

@@ -84,7 +84,7 @@ namespace NexJot.Controls
                 FontFamily = SyntaxHighlighter.GetFontFamily(),
                 FontSize   = s.Level switch { 1 => SyntaxHighlighter.CurrentFontSizeH1, 2 => SyntaxHighlighter.CurrentFontSizeH2, _ => SyntaxHighlighter.CurrentFontSizeH3 },
                 FontWeight = s.Level == 1 ? FontWeights.Bold : FontWeights.SemiBold,
-                Foreground = s.Level switch { 1 => SyntaxHighlighter.BrushHeader, 2 => SyntaxHighlighter.BrushSection, _ => SyntaxHighlighter.BrushNetwork },
+                Foreground = s.Level switch { 1 => SyntaxHighlighter.BrushHeader, 2 => SyntaxHighlighter.BrushSection, _ => SyntaxHighlighter.BrushGrandchild },
                 Margin     = new Thickness(0, 4, 0, 4),
                 Tag        = s,
             };
@@ -347,6 +347,7 @@ namespace NexJot.Controls
             foreach (var x in Subtree(s)) x.Level += delta;
             s.ParentName      = parent?.Name;
             s.GrandParentName = parent?.ParentName;
+            foreach (var c in s.Children) { c.GrandParentName = s.ParentName; foreach (var g in c.Children) g.GrandParentName = s.Name; }
             if (parent == null) { _doc!.Sections.Insert(Math.Clamp(index, 0, _doc.Sections.Count), s); return; }
 
             parent.Children.Insert(Math.Clamp(index, 0, parent.Children.Count), s);
@@ -400,7 +401,7 @@ namespace NexJot.Controls
         {
             if (!CanEdit("Rename Section") || AskName("Rename Section", s.Name) is not { } name || name == s.Name) return;
             s.Name = name;
-            foreach (var c in s.Children) c.ParentName = name;
+            foreach (var c in s.Children) { c.ParentName = name; foreach (var g in c.Children) g.GrandParentName = name; }
             Changed();
             HeadingRenamed?.Invoke();
         }

@@ -153,7 +153,7 @@ namespace NexJot.Services
                 || target.StartsWith("www.", System.StringComparison.OrdinalIgnoreCase)
                 || LooksDomain(target))
             {
-                var href = target.StartsWith("http", System.StringComparison.OrdinalIgnoreCase) ? target : "https://" + target;
+                var href = Regex.IsMatch(target, "^https?://", RegexOptions.IgnoreCase) ? target : "https://" + target;
                 return new InlineElement { Type = InlineType.ExternalLink, Text = target, Target = href };
             }
 
@@ -186,7 +186,7 @@ namespace NexJot.Services
         public static string BuildLinkSyntax(InlineElement el)
         {
             if (el.Type != InlineType.InternalLink)
-                return "[" + el.Target + "]"; // generic or external — display as-is
+                return "[" + el.Text + "]"; // generic or external — display as-is
             if (el.IsIdBased)
             {
                 // [+#note:sec:sub:child] — reconstruct from target parts (note + opt sec/sub/child ids)

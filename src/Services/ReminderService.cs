@@ -132,11 +132,11 @@ public class ReminderService : IDisposable
                 {
                     // One-off inline reminder
                     var tokenKey = TokenKey(file, token);
-                    if (_firedRawTokens.Contains(tokenKey)) continue;
+                    lock (_lock) { if (_firedRawTokens.Contains(tokenKey)) continue; }
                     var due = rem.ResolveDateTime();
                     if (due > now) continue;
                     if (due < now.AddHours(-12)) continue;
-                    lock (_lock) { _firedRawTokens.Add(tokenKey); }
+                    lock (_lock) { if (!_firedRawTokens.Add(tokenKey)) continue; }
                     ReminderDue?.Invoke(new ReminderFiredArgs(file, null, rem));
                 }
                 else

@@ -76,6 +76,8 @@ public class StorageService
         var oldPath = Path.Combine(Folder, oldName);
         var newPath = Path.Combine(Folder, newName.Trim());
         if (!Directory.Exists(oldPath)) throw new InvalidOperationException($"Folder \"{oldName}\" not found");
+        if (ReservedFolderNames.Contains(newName.Trim()))
+            throw new InvalidOperationException($"\"{newName.Trim()}\" is a reserved folder name");
         if (newName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             throw new InvalidOperationException("Folder name contains invalid characters");
         if (Directory.Exists(newPath) && !string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
@@ -235,8 +237,6 @@ public class StorageService
         if (!IsConfigured) return ids;
         foreach (var path in Directory.GetFiles(Folder, "*.note", SearchOption.AllDirectories))
         {
-            // Skip notes in the archive folder.
-            if (path.Contains(Path.DirectorySeparatorChar + "_archive" + Path.DirectorySeparatorChar)) continue;
             try
             {
                 using (var reader = new StreamReader(path))

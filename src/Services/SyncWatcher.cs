@@ -33,7 +33,8 @@ public class SyncWatcher : IDisposable
     // Delay briefly so handlers act after the file is written.
     private void OnChange(string path, WatcherChangeTypes type)
     {
-        Task.Delay(200).ContinueWith(_ => FileChanged?.Invoke(path, type));
+        var watcher = _watcher;
+        Task.Delay(200).ContinueWith(_ => { if (watcher != null && watcher == _watcher) FileChanged?.Invoke(path, type); });
     }
 
     public void Stop()

@@ -23,6 +23,7 @@ public static class SyntaxHighlighter
     public static SolidColorBrush BrushMuted   = Hex("#858585");
     public static SolidColorBrush BrushHeader  = Hex("#0E7490");
     public static SolidColorBrush BrushSection = Hex("#9CDCFE");
+    public static SolidColorBrush BrushGrandchild = Hex("#4EC9B0");
     public static SolidColorBrush BrushExternal = Hex("#569CD6");
     public static SolidColorBrush BrushNetwork  = Hex("#4EC9B0");
     public static SolidColorBrush BrushInternal = Hex("#DCDCAA");
@@ -57,6 +58,7 @@ public static class SyntaxHighlighter
         // Content-specific colours come from user settings
         BrushHeader    = Hex(s.ColorHeader);
         BrushSection   = Hex(s.ColorSection);
+        BrushGrandchild = Hex(s.ColorGrandchild);
         BrushExternal  = Hex(s.ColorExternalLink);
         BrushNetwork   = Hex(s.ColorNetworkLink);
         BrushInternal  = Hex(s.ColorInternalLink);
