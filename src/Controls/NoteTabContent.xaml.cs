@@ -722,11 +722,11 @@ namespace NexJot.Controls
 
             if (!inner.StartsWith("#")) return;
             var parts = inner[1..].Split(':');
-            string  firstSubroot= parts[0];
-            string? secondSection = parts.Length > 1 ? parts[1] : null;
-            string? thirdSection = parts.Length > 2 ? parts[2] : null;
-            string? fourthSection = parts.Length > 3 ? parts[3] : null;
-            IdBasedLinkRequested?.Invoke(firstSubroot, secondSection, thirdSection, fourthSection);
+            string  noteId  = parts[0];
+            string? secId   = parts.Length > 1 ? parts[1] : null;
+            string? subId   = parts.Length > 2 ? parts[2] : null;
+            string? childId = parts.Length > 3 ? parts[3] : null;
+            IdBasedLinkRequested?.Invoke(noteId, secId, subId, childId);
         }
 
         public string GetContent()
@@ -775,23 +775,23 @@ namespace NexJot.Controls
                 var content = GetContent();
                 var lines   = content.Replace("\r\n", "\n").Split('\n');
                 var sb      = new System.Text.StringBuilder();
-                bool inDesign = false;
+                bool inCode = false;
 
                 foreach (var line in lines)
                 {
                     var l = line.TrimEnd();
-                    if (l == "---" && !inDesign) continue; // strip divider lines
+                    if (l == "---" && !inCode) continue; // strip divider lines
 
-                    if (!inDesign && l.StartsWith("[<"))   // block open → ```lang
+                    if (!inCode && l.StartsWith("[<"))   // block open → ```lang
                     {
                         var lang = l.Length > 2 ? l[2..].Trim() : "";
                         sb.AppendLine($"```{lang}");
-                        inDesign = true;
+                        inCode = true;
                     }
-                    else if (inDesign && l == ">]")         // block close → ```
+                    else if (inCode && l == ">]")         // block close → ```
                     {
                         sb.AppendLine("```");
-                        inDesign = false;
+                        inCode = false;
                     }
                     else
                     {
@@ -800,7 +800,7 @@ namespace NexJot.Controls
                         // This must NOT run inside code blocks — lines starting with
                         // # are legitimate code comments (C#, PowerShell, etc.) whose
                         // leading # must not be shifted.
-                        if (!inDesign)
+                        if (!inCode)
                         {
                             if (l.StartsWith("### "))
                             {
@@ -824,7 +824,7 @@ namespace NexJot.Controls
                             l = Regex.Replace(l, @"\[\+[^\]]+\]", "");
                             l = Regex.Replace(l, @"\[@[^\]]+\]", "");
                         }
-                        sb.AppendLine(inDesign ? line : l);
+                        sb.AppendLine(inCode ? line : l);
                     }
                 }
 
@@ -878,9 +878,9 @@ namespace NexJot.Controls
         {
             RebuildIndexFromDocument(_note?.Document);
         }
-        public void NavigateToSection(string subRoot, string section, string? subsect = null)
+        public void NavigateToSection(string root, string sub, string? child = null)
         {
-            TreeEditor.NavigateTo(subRoot, section, subsect);
+            TreeEditor.NavigateTo(root, sub, child);
         }
 
         public event Action? SectionRenamed;
