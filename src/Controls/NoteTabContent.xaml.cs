@@ -163,7 +163,7 @@ namespace NexJot.Controls
             if (!_treeIsDirty || _note == null) return;
             var content = TreeEditor.Serialize() ?? "";
             SetEditorText(content);  // no-op but kept consistent
-            _note.Content = content ?? "";
+            _note.Content = content;
             _note.RefreshDocument(_userSettings?.UKDateFormat ?? false);
             _treeIsDirty = false;
         }
@@ -737,8 +737,8 @@ namespace NexJot.Controls
         private void SetEditorText(string content) { /* no RichTextBox to write to */ }
 
         /// <summary>
-        /// Called after Replace + ReNumber to push the new full text into the note.
-        /// Content must be the complete note text (notepad echo + book sections).
+        /// Called after Replace All, or a reminder's Dismiss, to push the new full text into the note.
+        /// Content must be the complete note text (preamble and sections).
         /// </summary>
         public void ReplaceFullText(string newContent)
         {
