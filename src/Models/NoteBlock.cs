@@ -155,8 +155,7 @@ public class SectionNode
     /// <summary>Generates a random 6-char hex ID using Guid.</summary>
     public static string NewId()
     {
-        var guid = Guid.NewGuid().ToString("N")[..6];
-        return guid;
+        return Guid.NewGuid().ToString("N")[..6];
     }
 
     /// <summary>

@@ -25,8 +25,7 @@ public class NoteFile
     /// <summary>Generates a random 6-char hex ID using Guid.</summary>
     public static string NewId()
     {
-        var guid = Guid.NewGuid().ToString("N")[..6];
-        return guid;
+        return Guid.NewGuid().ToString("N")[..6];
     }
 
     /// <summary>
