@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Input;
+using NexJot.Controls;
 
 namespace NexJot
 {
@@ -80,9 +81,9 @@ namespace NexJot
             // Notes list options — only if AppSettings was passed in
             if (_appSettings is not null)
             {
-                RbSortAtoZ.IsChecked    = _appSettings.SortMode == 0;
-                RbSortZtoA.IsChecked    = _appSettings.SortMode == 1;
-                RbSortRecent.IsChecked  = _appSettings.SortMode == 2;
+                RbSortAtoZ.IsChecked    = _appSettings.SortMode == (int)FolderSidebar.SortMode.AtoZ;
+                RbSortZtoA.IsChecked    = _appSettings.SortMode == (int)FolderSidebar.SortMode.ZtoA;
+                RbSortRecent.IsChecked  = _appSettings.SortMode == (int)FolderSidebar.SortMode.Recent;
                 RbLooseAbove.IsChecked  = _appSettings.LooseNotesAbove;
                 RbLooseBelow.IsChecked  = !_appSettings.LooseNotesAbove;
             }
@@ -253,9 +254,9 @@ namespace NexJot
             // Notes list options — only if AppSettings was passed in
             if (_appSettings is not null)
             {
-                if      (RbSortZtoA.IsChecked   == true) _appSettings.SortMode = 1;
-                else if (RbSortRecent.IsChecked == true) _appSettings.SortMode = 2;
-                else                                     _appSettings.SortMode = 0;
+                if      (RbSortZtoA.IsChecked   == true) _appSettings.SortMode = (int)FolderSidebar.SortMode.ZtoA;
+                else if (RbSortRecent.IsChecked == true) _appSettings.SortMode = (int)FolderSidebar.SortMode.Recent;
+                else                                     _appSettings.SortMode = (int)FolderSidebar.SortMode.AtoZ;
 
                 _appSettings.LooseNotesAbove = RbLooseAbove.IsChecked == true;
                 _appSettings.Save();
