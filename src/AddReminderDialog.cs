@@ -155,7 +155,7 @@ namespace NexJot
             {
                 Background      = Theme.BgPanel,
                 Foreground      = Theme.FgDefault,
-                BorderBrush     = Theme.BrdrGrey,
+                BorderBrush     = Theme.Border,
                 BorderThickness = new Thickness(1),
                 Padding         = new Thickness(6, 4, 6, 4),
                 Margin          = new Thickness(0, 4, 0, 12),
@@ -296,7 +296,7 @@ namespace NexJot
         {
             Background      = Theme.BgPanel,
             Foreground      = Theme.FgDefault,
-            BorderBrush     = Theme.BrdrGrey,
+            BorderBrush     = Theme.Border,
             BorderThickness = new Thickness(1),
             Padding         = new Thickness(6, 4, 6, 4),
             FontSize        = 12

@@ -28,7 +28,7 @@ public static class DialogControls
         {
             Foreground      = Theme.FgDefault,
             CaretBrush      = Theme.FgDefault,
-            BorderBrush     = Theme.BrdrGrey,
+            BorderBrush     = Theme.Border,
             BorderThickness = new Thickness(1),
             Padding         = new Thickness(6, 4, 6, 4),
             FontSize        = 12,
@@ -46,7 +46,7 @@ public static class DialogControls
         Padding    = new Thickness(14, 5, 14, 5),
         Background = isPrimary ? Theme.Accent : Theme.BgPanel,
         Foreground = isPrimary ? Brushes.White : Theme.FgDefault,
-        BorderBrush     = Theme.BrdrGrey,
+        BorderBrush     = Theme.Border,
         BorderThickness = new Thickness(isPrimary ? 0 : 1),
         Cursor     = System.Windows.Input.Cursors.Hand,
         Template   = MakeFlatButtonTemplate(),

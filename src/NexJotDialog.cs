@@ -128,7 +128,7 @@ public static class NexJotDialog
         var buttonBar = new Border
         {
             Background      = Theme.BgPanel,
-            BorderBrush     = Theme.BrdrGrey,
+            BorderBrush     = Theme.Border,
             BorderThickness = new Thickness(0, 1, 0, 0),
             Padding         = new Thickness(14, 10, 14, 10)
         };

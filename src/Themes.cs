@@ -27,7 +27,7 @@ public static class Theme
     public static SolidColorBrush Accent       { get; private set; } = new((Color)ColorConverter.ConvertFromString("#0E7490")!);
     public static SolidColorBrush FgDefault    { get; private set; } = new((Color)ColorConverter.ConvertFromString("#DCDCDC")!);
     public static SolidColorBrush FgMuted      { get; private set; } = new((Color)ColorConverter.ConvertFromString("#858585")!);
-    public static SolidColorBrush BrdrGrey     { get; private set; } = new((Color)ColorConverter.ConvertFromString("#2A2A3E")!);
+    public static SolidColorBrush Border       { get; private set; } = new((Color)ColorConverter.ConvertFromString("#2A2A3E")!);
     public static SolidColorBrush SelectionTint{ get; private set; } = new(Color.FromArgb(0x50, 0x0E, 0x74, 0x90));
 
     internal static void UpdateFromPalette(ThemePalette p)
@@ -37,7 +37,7 @@ public static class Theme
         Accent    = MakeBrush(p.Accent);
         FgDefault = MakeBrush(p.FgDefault);
         FgMuted   = MakeBrush(p.FgMuted);
-        BrdrGrey  = MakeBrush(p.Border);
+        Border    = MakeBrush(p.Border);
 
         // Re-derive translucent selection-tint from the new accent
         var accentColor = MakeBrush(p.Accent).Color;

@@ -114,7 +114,7 @@ namespace NexJot.Controls
                 Child           = panel,
                 Padding         = new Thickness(8, 4, 8, 4),
                 Margin          = new Thickness(0, 0, 0, 4),
-                BorderBrush     = Theme.BrdrGrey,
+                BorderBrush     = Theme.Border,
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Background      = Brushes.Transparent,
                 Tag             = ti,
