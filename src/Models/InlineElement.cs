@@ -1,7 +1,7 @@
 namespace NexJot.Models;
 
 /// <summary>
-/// Represents a single inline element parsed from the row-page.
+/// Represents a single inline element parsed from a note's text.
 /// For InternalLink, a note file name can override the current note
 /// (e.g. "MESSAGES/Systems old code")
 /// </summary>
@@ -26,7 +26,7 @@ public class InlineElement
     public string? AnchorSection { get; set; }
 
     /// <summary>
-    /// For anchor targets: set when AnchorSection is a row‑page link name ({...}).
+    /// For InternalLink: the name or id one level below AnchorSection.
     /// </summary>
     public string? AnchorSubsect { get; set; }
 

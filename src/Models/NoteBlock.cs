@@ -149,7 +149,7 @@ public class SectionNode
     /// <summary>Name of the grandparent section (null for level-1 and level-2 sections).</summary>
     public string? GrandParentName { get; set; }
 
-    /// <summary>Ordered content items that preserve interleaving of rows and subsections.</summary>
+    /// <summary>Ordered content items that preserve interleaving of text blocks and subsections.</summary>
     public List<SectionItem> Items { get; set; } = new();
 
     /// <summary>Generates a random 6-char hex ID using Guid.</summary>
@@ -176,7 +176,7 @@ public class SectionNode
     }
 }
 
-/// <summary>Discriminated union for content within a section — either a prose row or a subsection.</summary>
+/// <summary>Discriminated union for content within a section — either a text block or a subsection.</summary>
 public abstract class SectionItem { }
 
 public class TextItem : SectionItem
